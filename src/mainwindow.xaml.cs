@@ -88,6 +88,11 @@ namespace PaintbyNumber
         // Variables for blob connections
         private int[] cellMapCellNumber;
 
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
         // Open a selected file using an OpenFileDialog 
         private void OpenImageClick(object sender, RoutedEventArgs e)
         {
@@ -326,6 +331,7 @@ namespace PaintbyNumber
             // Resets the fill state for the new set of regions; regionColored is indexed like
             // finalAllCells.
             COLORINGDONE = false;
+            CELLSCOLOREDIN = 0;
 
             regionColored = new bool[finalAllCells.Count];
             for (int i = 0; i < regionColored.Count(); ++i)
@@ -847,6 +853,7 @@ namespace PaintbyNumber
                             }
 
                             // Look right of the cell for different cell number
+                            checkPixel = p;
                             if (checkPixel.X + 1 < origPixelWidth)
                             {
                                 checkPixel.X += 1;
@@ -860,6 +867,7 @@ namespace PaintbyNumber
                             }
 
                             // Look up the cell for different cell number
+                            checkPixel = p;
                             if (checkPixel.Y - 1 >= 0)
                             {
                                 checkPixel.Y -= 1;
@@ -873,6 +881,7 @@ namespace PaintbyNumber
                             }
 
                             // Look down the cell for different cell number
+                            checkPixel = p;
                             if (checkPixel.Y + 1 < origPixelHeight)
                             {
                                 checkPixel.Y += 1;
