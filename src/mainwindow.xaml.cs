@@ -59,6 +59,7 @@ namespace PaintbyNumber
         private int CurrCellCount;
 
         private ProgressWindow window;
+        private AutoResetEvent progressWindowShown = new AutoResetEvent(false);
 
         private bool colorButtonClicked = false;
         private int CELLSCOLOREDIN = 0;
@@ -465,9 +466,9 @@ namespace PaintbyNumber
 
         public LabelLocation GetLabelLocation(List<Pixel> cell)
         {
-            int longestPixelRun = 0;
+            long longestPixelRun = 0;
             int countPixels = 0;
-            int delta;
+            long delta;
 
             int x, y;
 
@@ -479,7 +480,7 @@ namespace PaintbyNumber
                 // Multiplying the run lengths in all four directions favours pixels far from every
                 // side of the region. Any pixel that touches the region's border in some direction
                 // scores 0.
-                delta = SameCount(x, y, -1, 0) * SameCount(x, y, 1, 0) * SameCount(x, y, 0, -1) * SameCount(x, y, 0, 1);
+                delta = (long)SameCount(x, y, -1, 0) * SameCount(x, y, 1, 0) * SameCount(x, y, 0, -1) * SameCount(x, y, 0, 1);
 
                 // A strict comparison keeps the first best pixel. If every score is 0, which
                 // happens with thin cells, the label falls on cell[0].
@@ -532,12 +533,16 @@ namespace PaintbyNumber
             // A background thread does not keep the process alive once the main window closes.
             thread.IsBackground = true;
             thread.Start();
+            // Waits until the thread has shown this build's window, so the close at the end of
+            // the build finds it.
+            progressWindowShown.WaitOne();
         }
 
         private void ThreadStartingPoint()
         {      
             window = new ProgressWindow();
             window.Show();
+            progressWindowShown.Set();
             System.Windows.Threading.Dispatcher.Run();
         }
 
@@ -582,7 +587,9 @@ namespace PaintbyNumber
 
             // Runs on the UI thread and blocks it until the whole pipeline is done.
             StartCreatingPBN();
-        
+            // Clusters of near colours may have been joined in the last step, so only the final
+            // colours get buttons.
+            NumColorsWanted = allCells.Count;
 
             // Color buttons for colors selected
             string[] colorsForFile = new string[NumColorsWanted];
@@ -623,8 +630,9 @@ namespace PaintbyNumber
             EdgeDetect_Click();
 
             // The progress window belongs to the other thread, so it has to be closed through that
-            // thread's dispatcher.
+            // thread's dispatcher, which is then shut down so that the thread ends.
             window.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(window.Close));
+            window.Dispatcher.InvokeShutdown();
         }
 
         // Perform algorithms to create and output a PBN
@@ -633,11 +641,11 @@ namespace PaintbyNumber
             origPixelWidth = originalImage.PixelWidth;
             origPixelHeight = originalImage.PixelHeight;
 
-            // Convert image to a 1-D byte array
+            // Convert image to a 1-D Bgra32 byte array
             byte[] pixels1d = new byte[origPixelHeight * origPixelWidth * 4];
             int stride = 4 * origPixelWidth;
 
-            originalImage.CopyPixels(pixels1d, stride, 0);
+            new FormatConvertedBitmap(originalImage, PixelFormats.Bgra32, null, 0).CopyPixels(pixels1d, stride, 0);
 
             colorPBNImage = new WriteableBitmap(origPixelWidth, origPixelHeight, 96, 96, PixelFormats.Bgra32, null);
             allOriginalPixels = new byte[origPixelHeight, origPixelWidth, 4];
@@ -1208,6 +1216,9 @@ namespace PaintbyNumber
                             allNeighbourCells.Add(neighbourCells);
                         }
                     }
+
+                    if (CurrCellCount <= NumCellsWanted * FIRST_PASS_N_RATIO)
+                        break;
                 }
                 next = false;
             }
@@ -1218,7 +1229,7 @@ namespace PaintbyNumber
         {
             // S(x,y) = D(AVGR(x,y),AVGR(y)) * sqrt(Pixel_Count(y))
             // Distance formula * square root of the number of pixels in the cell
-            return CellEuclideanDistance(cellnum1, cellnum2) * Math.Pow(allCells[cellnum1].Count, 0.5);
+            return CellEuclideanDistance(cellnum1, cellnum2) * Math.Pow(allCells[cellnum2].Count, 0.5);
         }
 
         // Merge to a certain number of colors using 
@@ -1243,11 +1254,10 @@ namespace PaintbyNumber
                 // Choose random cells as the starting centroids
                 centroids = new List<byte[]>();
                 chosenCentroids = new List<int>();
-                for (int i = 0; i < NumColorsWanted; ++i)
+                for (int i = 0; i < Math.Min(NumColorsWanted, allCells.Count); ++i)
                 {
                     int num = r.Next(allCells.Count);
-                    // Starting cells have to be distinct, so this needs at least NumColorsWanted
-                    // cells or the loop never ends.
+                    // Starting cells have to be distinct, so there are no more of them than cells.
                     while (chosenCentroids.Contains(num))
                         num = r.Next(allCells.Count);
                     chosenCentroids.Add(num);
@@ -1269,8 +1279,8 @@ namespace PaintbyNumber
                     for (int i = 0; i < clusters.Count; ++i)
                         clusters[i] = new List<int>();
 
-                    // Cells are grouped by distance to the chosen starting cells' mean colours.
-                    FormGroups(chosenCentroids, clusters);
+                    // Cells are grouped by distance to the current centroid colours.
+                    FormGroups(centroids, clusters);
 
                     // Calculate the new means to be the new centroids
                     List<byte[]> newCentroids = new List<byte[]>();
@@ -1298,7 +1308,7 @@ namespace PaintbyNumber
                     centroids = newCentroids;      
                     // Every iteration is scored, not only the converged one, so the best result
                     // can come from the middle of a run.
-                    int score = CalculateScore(clusters, chosenCentroids);
+                    int score = CalculateScore(clusters, centroids);
                     if (bestScore == -1 || score < bestScore)
                     {
                         bestScore = score;
@@ -1320,7 +1330,7 @@ namespace PaintbyNumber
             }
         }
         
-        public void FormGroups(List<int> centroids, List<List<int>> clusters)
+        public void FormGroups(List<byte[]> centroids, List<List<int>> clusters)
         {
             foreach (var cell in allCells)
             {
@@ -1374,24 +1384,25 @@ namespace PaintbyNumber
             return color;
         }
 
-        public int CalculateScore(List<List<int>> clusters, List<int> centroids)
+        public int CalculateScore(List<List<int>> clusters, List<byte[]> centroids)
         {
             List<double> weightedAvg = new List<double>(new double[centroids.Count]);
 
             // First Weighted Averages
-            double wght, cellnum;
+            double wght;
+            byte[] centroid;
             List<int> clusterNumbers;
             int cellnumberCluster, centroidCellNum;
             for (int centroidi = 0; centroidi < centroids.Count; ++centroidi)
             {
-                cellnum = centroids[centroidi];
+                centroid = centroids[centroidi];
                 clusterNumbers = clusters[centroidi];
 
                 wght = 0;
                 for (int clusteri = 0; clusteri < clusterNumbers.Count; ++clusteri)
                 {
                     cellnumberCluster = clusterNumbers[clusteri];
-                    centroidCellNum = CellEuclideanDistance((int)cellnum, cellnumberCluster);
+                    centroidCellNum = CellEuclideanDistance(cellnumberCluster, centroid);
                     wght += centroidCellNum * Math.Pow(allCells[cellnumberCluster].Count, 0.5);
                 }
                 // An empty cluster divides 0 by 0 here and gives NaN.
@@ -1403,16 +1414,15 @@ namespace PaintbyNumber
             double score = 0;
             for (int i = 0; i < centroids.Count; ++i)
             {
-                cellnum = centroids[i];
+                centroid = centroids[i];
                 double[] RijMax = new double[centroids.Count];
                 for (int j = 0; j < centroids.Count; ++j)
                 {                  
-                    centroidCellNum = centroids[j];
                     // Skips pairs that ColorMatch treats as the same colour, which includes i
                     // equal to j, leaving those entries at 0.
-                    if (!ColorMatch((int)cellnum, centroidCellNum))
+                    if (!ColorMatch(centroid, centroids[j]))
                     {
-                        double result = (weightedAvg[i] + weightedAvg[j]) / (CellEuclideanDistance((int)cellnum, centroidCellNum));
+                        double result = (weightedAvg[i] + weightedAvg[j]) / (ColorEuclideanDistance(centroid, centroids[j]));
                         RijMax[j] = result;
                     }
                 }
@@ -1423,16 +1433,16 @@ namespace PaintbyNumber
             return (int)score;
         }
 
-        public bool ColorMatch(int cellnumber1, int cellnumber2)
+        public bool ColorMatch(byte[] color1, byte[] color2)
         {
             bool check = true;
             for (int i = 0; i < 3; ++i)
             {
                 // Returns false only when all three channels differ; a single equal channel counts
                 // as a match.
-                if (pixelMeanColor[cellnumber1, 0] != pixelMeanColor[cellnumber2, 0]
-                    && pixelMeanColor[cellnumber1, 1] != pixelMeanColor[cellnumber2, 1]
-                    && pixelMeanColor[cellnumber1, 2] != pixelMeanColor[cellnumber2, 2])
+                if (color1[0] != color2[0]
+                    && color1[1] != color2[1]
+                    && color1[2] != color2[2])
                 {
                     check = false;
                 }
@@ -1459,6 +1469,22 @@ namespace PaintbyNumber
             double x1 = Math.Pow(pixelMeanColor[neighbourCellNum, 0] - pixelMeanColor[myCellNum, 0], 2);
             double y1 = Math.Pow(pixelMeanColor[neighbourCellNum, 1] - pixelMeanColor[myCellNum, 1], 2);
             double z1 = Math.Pow(pixelMeanColor[neighbourCellNum, 2] - pixelMeanColor[myCellNum, 2], 2);
+
+            return (int)Math.Sqrt(x1 + y1 + z1);
+        }
+
+        // Used for grouping cells around a centroid color
+        private int CellEuclideanDistance(int myCellNum, byte[] centroidColor)
+        {
+            return ColorEuclideanDistance(new byte[] { pixelMeanColor[myCellNum, 0], pixelMeanColor[myCellNum, 1], pixelMeanColor[myCellNum, 2] }, centroidColor);
+        }
+
+        // Used for comparing two centroid colors
+        private int ColorEuclideanDistance(byte[] color1, byte[] color2)
+        {
+            double x1 = Math.Pow(color2[0] - color1[0], 2);
+            double y1 = Math.Pow(color2[1] - color1[1], 2);
+            double z1 = Math.Pow(color2[2] - color1[2], 2);
 
             return (int)Math.Sqrt(x1 + y1 + z1);
         }
