@@ -268,22 +268,22 @@ namespace PaintbyNumber
                             // Finds the region that holds the clicked pixel by a linear search
                             // through every region's pixel list. The index is the label's index,
                             // which ties it to the name text + index.
-                            int testNum = finalAllCells.FindIndex(xx => xx.Contains(p));
+                            int regionIndex = finalAllCells.FindIndex(xx => xx.Contains(p));
 
                             // If the region has not already been colored in
-                            if (!regionColored[testNum])
+                            if (!regionColored[regionIndex])
                             {
                                 // Mark this cell as colored in
-                                regionColored[testNum] = true;
+                                regionColored[regionIndex] = true;
 
                                 // Increment the number of cells colored in
                                 CELLSCOLOREDIN++;
                                 // Remove this cell number from the CanvasText
-                                TextBlock text = PBNCanvas.FindName("text" + testNum) as TextBlock;
+                                TextBlock text = PBNCanvas.FindName("text" + regionIndex) as TextBlock;
                                 PBNCanvas.Children.Remove(text);
 
                                 // Color in the cell with its mean color value
-                                foreach (Pixel p1 in finalAllCells[testNum])
+                                foreach (Pixel p1 in finalAllCells[regionIndex])
                                 {
                                     int Y = p1.Y;
                                     int X = p1.X;
@@ -327,7 +327,7 @@ namespace PaintbyNumber
         }
 
         // Apply edge detect to the flood filled image
-        private void EdgeDetect_Click()
+        private void EdgeDetect()
         {
             // Resets the fill state for the new set of regions; regionColored is indexed like
             // finalAllCells.
@@ -362,16 +362,16 @@ namespace PaintbyNumber
             // Covert to a 1-d array and write to the WriteableBitmap
             byte[] pixels1d = new byte[origPixelHeight * origPixelWidth * 4];
 
-            int v3 = 0;
+            int v = 0;
             for (int h = 0; h < origPixelHeight; ++h)
                 for (int w = 0; w < origPixelWidth; ++w)
                     for (int pixli = 0; pixli < 4; ++pixli)
-                        pixels1d[v3++] = allEdgePixels[h, w, pixli];
+                        pixels1d[v++] = allEdgePixels[h, w, pixli];
 
-            Int32Rect rect3 = new Int32Rect(0, 0, origPixelWidth, origPixelHeight);
-            int stride3 = 4 * origPixelWidth;
+            Int32Rect rect = new Int32Rect(0, 0, origPixelWidth, origPixelHeight);
+            int stride = 4 * origPixelWidth;
 
-            edgePBNImage.WritePixels(rect3, pixels1d, stride3, 0);
+            edgePBNImage.WritePixels(rect, pixels1d, stride, 0);
 
             PBNImage.Source = edgePBNImage;
 
@@ -467,7 +467,7 @@ namespace PaintbyNumber
         public LabelLocation GetLabelLocation(List<Pixel> cell)
         {
             long longestPixelRun = 0;
-            int countPixels = 0;
+            int bestPixelIndex = 0;
             long delta;
 
             int x, y;
@@ -487,14 +487,14 @@ namespace PaintbyNumber
                 if (delta > longestPixelRun)
                 {
                     longestPixelRun = delta;
-                    countPixels = i;
+                    bestPixelIndex = i;
                 }
             }
             return new LabelLocation
             {
                 cellnumber = allPixelCellNums[cell[0].Y, cell[0].X],
-                X = cell[countPixels].X,
-                Y = cell[countPixels].Y
+                X = cell[bestPixelIndex].X,
+                Y = cell[bestPixelIndex].Y
             };
         }
 
@@ -627,7 +627,7 @@ namespace PaintbyNumber
                     sw.WriteLine(color);
             }
 
-            EdgeDetect_Click();
+            EdgeDetect();
 
             // The progress window belongs to the other thread, so it has to be closed through that
             // thread's dispatcher, which is then shut down so that the thread ends.
@@ -1392,7 +1392,7 @@ namespace PaintbyNumber
             double wght;
             byte[] centroid;
             List<int> clusterNumbers;
-            int cellnumberCluster, centroidCellNum;
+            int cellnumberCluster, centroidDistance;
             for (int centroidi = 0; centroidi < centroids.Count; ++centroidi)
             {
                 centroid = centroids[centroidi];
@@ -1402,8 +1402,8 @@ namespace PaintbyNumber
                 for (int clusteri = 0; clusteri < clusterNumbers.Count; ++clusteri)
                 {
                     cellnumberCluster = clusterNumbers[clusteri];
-                    centroidCellNum = CellEuclideanDistance(cellnumberCluster, centroid);
-                    wght += centroidCellNum * Math.Pow(allCells[cellnumberCluster].Count, 0.5);
+                    centroidDistance = CellEuclideanDistance(cellnumberCluster, centroid);
+                    wght += centroidDistance * Math.Pow(allCells[cellnumberCluster].Count, 0.5);
                 }
                 // An empty cluster divides 0 by 0 here and gives NaN.
                 wght /= clusterNumbers.Count;
