@@ -255,10 +255,6 @@ namespace PaintbyNumber
                         // pixel's colour number; any other click does nothing.
                         if (clickedCellNumber == colorButtonNumber)
                         {
-                            byte[] pixel_color = new byte[3];
-                            for (int i = 0; i < 3; ++i)
-                                pixel_color[i] = pixelMeanColor[clickedCellNumber, i];
-
                             Pixel p = new Pixel
                             {
                                 X = x,
@@ -601,9 +597,7 @@ namespace PaintbyNumber
                 int blue = pixelMeanColor[i, 0];
                 int green = pixelMeanColor[i, 1];
                 int red = pixelMeanColor[i, 2];
-                SolidColorBrush b3 = new SolidColorBrush(Color.FromArgb(255, pixelMeanColor[i, 2], pixelMeanColor[i, 1], pixelMeanColor[i, 0]));
-
-                b.Background = b3;
+                b.Background = new SolidColorBrush(Color.FromArgb(255, pixelMeanColor[i, 2], pixelMeanColor[i, 1], pixelMeanColor[i, 0]));
                 b.Background.Opacity = 0.8;
                 b.IsEnabled = true;
                 b.Visibility = Visibility.Visible;
